@@ -435,7 +435,7 @@ namespace MelteTia
             // saved maximum is put back, left as it is, or refused because the sub-boss is hurt or
             // another mod set its maximum.
             Regles.Vie vie = Regles.VieDuSousBoss(vieSauvegardee, sousBoss.GetMaxHealth(), sousBoss.GetMaxHealthBase() * sousBoss.GetLevel(), sousBoss.GetHealth());
-            if (vie == Regles.Vie.Inchangee)
+            if (vie == Regles.Vie.RienAFaire)
                 return;
             string nom = sousBoss.name.Replace("(Clone)", "");
             if (vie == Regles.Vie.Rendre)
