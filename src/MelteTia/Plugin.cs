@@ -17,7 +17,7 @@ using UnityEngine;
 namespace MelteTia
 {
     [BepInPlugin(ModGuid, ModNom, ModVersion)]
-    [BepInDependency("wubarrk.blightedworldheart", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(GuidDuCoeur, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
@@ -43,17 +43,17 @@ namespace MelteTia
         private static readonly Dictionary<int, float> prochainControle = new Dictionary<int, float>();
 
         // Le biome du Cœur, noté dans son sauvegardé à son éveil.
-        private static readonly int HashBiome = StringExtensionMethods.GetStableHashCode("cyrivan_coeur_biome");
+        private static readonly int HashBiome = Regles.CleBiome.GetStableHashCode();
         // Le numéro du raid en cours.
-        private static readonly int HashRaid = StringExtensionMethods.GetStableHashCode("cyrivan_coeur_raid");
+        private static readonly int HashRaid = Regles.CleRaid.GetStableHashCode();
         // Le raid auquel appartient un ennemi de vague.
-        internal static readonly int HashVague = StringExtensionMethods.GetStableHashCode("cyrivan_coeur_vague");
+        internal static readonly int HashVague = Regles.CleVague.GetStableHashCode();
         // Le raid qui a appelé un sous-boss.
-        internal static readonly int HashSousBoss = StringExtensionMethods.GetStableHashCode("cyrivan_coeur_sousboss");
+        internal static readonly int HashSousBoss = Regles.CleSousBoss.GetStableHashCode();
         // La taille du sous-boss.
-        private static readonly int HashTaille = StringExtensionMethods.GetStableHashCode("cyrivan_coeur_taille");
+        private static readonly int HashTaille = Regles.CleTaille.GetStableHashCode();
         // La vie maximale du sous-boss.
-        private static readonly int HashVieDuSousBoss = StringExtensionMethods.GetStableHashCode("cyrivan_coeur_vie");
+        private static readonly int HashVieDuSousBoss = Regles.CleVie.GetStableHashCode();
 
         internal static Type TypeCoeur, TypeSousBoss, TypeEveil, TypeReglages;
         private static FieldInfo champBiome, champVagueAvant, champSousBoss1Fait, champSousBoss2Fait,
@@ -77,8 +77,8 @@ namespace MelteTia
             string version = Chainloader.PluginInfos.TryGetValue(GuidDuCoeur, out PluginInfo info) ? info.Metadata.Version.ToString() : null;
             if (!Regles.VersionConnue(version))
             {
-                pourquoiRien = "BlightedWorldHeart " + (version ?? "absent") + " : ce correctif ne connaît que la 1.1.2";
-                pourquoiRienAnglais = "BlightedWorldHeart " + (version ?? "missing") + ": this fix only knows version 1.1.2";
+                pourquoiRien = "BlightedWorldHeart " + (version ?? "absent") + " : ce correctif ne connaît que la " + Regles.VersionVisee;
+                pourquoiRienAnglais = "BlightedWorldHeart " + (version ?? "missing") + ": this fix only knows version " + Regles.VersionVisee;
                 Logger.LogError(pourquoiRien + ". Aucune greffe posée, il ne fait rien.");
                 return;
             }
@@ -480,7 +480,7 @@ namespace MelteTia
             {
                 if (!EstUneOffrandeDuCoeur(__0, __2))
                     return true;
-                bool present = CoeurPres(__0.transform.position, 60f);
+                bool present = CoeurPres(__0.transform.position, Regles.RayonDeLAutel);
                 double depuis = DepuisLeDernierEveil(__0.transform.position);
                 // The offering goes through unless a Heart stands within 60 units of the altar or
                 // an awakening was announced there recently; with no noted awakening, depuis is
@@ -531,7 +531,7 @@ namespace MelteTia
         {
             // Awakenings older than 15 seconds are dropped each time a new one is noted, so the
             // list stays short and the refusal window after an awakening is about 15 seconds.
-            eveils.RemoveAll(e => Time.time - e.Value >= 15f);
+            eveils.RemoveAll(e => Time.time - e.Value >= Regles.SecondesEntreDeuxEveils);
             eveils.Add(new KeyValuePair<Vector3, float>(autel, Time.time));
         }
 
