@@ -131,7 +131,7 @@ namespace MelteTia
             champVue = Champ(TypeCoeur, "m_nview", typeof(ZNetView), manques);
             champReglagesParBiome = AccessTools.Field(TypeReglages, "BiomeConfigs");
             // BiomeConfigs only has to be some IDictionary; its exact generic type is not checked.
-            if (champReglagesParBiome == null || !typeof(System.Collections.IDictionary).IsAssignableFrom(champReglagesParBiome.FieldType))
+            if (champReglagesParBiome == null || !typeof(IDictionary).IsAssignableFrom(champReglagesParBiome.FieldType))
                 manques.Add("BlightedConfigManager.BiomeConfigs");
             methodeCouleurs = AccessTools.Method(TypeCoeur, "ApplyBiomeVisuals", new[] { typeof(Heightmap.Biome) });
             if (methodeCouleurs == null)
@@ -294,7 +294,7 @@ namespace MelteTia
             // taken back.
             champVagueAvant.SetValue(coeur, Time.time);
             // Pas de visuels sur un serveur sans affichage.
-            if (!Jotunn.Managers.GUIManager.IsHeadless())
+            if (!GUIManager.IsHeadless())
                 methodeCouleurs.Invoke(coeur, new object[] { (Heightmap.Biome)biome });
             string noteDit = note != (int)Heightmap.Biome.None ? "noté à son éveil" : "lu à l'endroit : éveillé avant ce correctif";
             Instance.Logger.LogInfo("Cœur repris : biome " + (Heightmap.Biome)biome + " (" + noteDit + "), vie " + Nombre(zdo.GetFloat(HashVie)) + " sur " + Nombre(zdo.GetFloat(HashVieMax)) + ".");
@@ -554,7 +554,7 @@ namespace MelteTia
                 return false;
             // BiomeConfigs is read as a static field; a null or non-dictionary value lets the
             // offering through unchecked.
-            if (!(champReglagesParBiome.GetValue(null) is System.Collections.IDictionary parBiome))
+            if (!(champReglagesParBiome.GetValue(null) is IDictionary parBiome))
                 return false;
             Heightmap.Biome biome = Heightmap.FindBiome(autel.transform.position);
             if (!parBiome.Contains(biome))
@@ -632,14 +632,12 @@ namespace MelteTia
         private void Traduire()
         {
             CustomLocalization t = LocalizationManager.Instance.GetLocalization();
-            string language = "French";
-            t.AddTranslation(ref language, new Dictionary<string, string>
+            t.AddTranslation("French", new Dictionary<string, string>
             {
                 ["cyrivan_coeur_deja_la"] = "Un Cœur maudit bat déjà près de cet autel",
                 ["cyrivan_coeur_eveil_en_cours"] = "Le Cœur maudit s'éveille déjà",
             });
-            language = "English";
-            t.AddTranslation(ref language, new Dictionary<string, string>
+            t.AddTranslation("English", new Dictionary<string, string>
             {
                 ["cyrivan_coeur_deja_la"] = "A Blighted Heart already beats near this altar",
                 ["cyrivan_coeur_eveil_en_cours"] = "The Blighted Heart is already awakening",

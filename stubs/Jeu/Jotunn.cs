@@ -36,7 +36,7 @@ namespace Jotunn.Entities
 
     public class CustomLocalization
     {
-        public void AddTranslation(ref string language, Dictionary<string, string> tokens)
+        public void AddTranslation(in string language, Dictionary<string, string> tokens)
         {
             foreach (KeyValuePair<string, string> jeton in tokens)
                 Localization.instance.Ajouter(language, jeton.Key, jeton.Value);
