@@ -138,16 +138,16 @@ namespace MelteTia
                 manques.Add("BlightedWorldHeartAI.ApplyBiomeVisuals");
             object vie = Statique(TypeCoeur, "ZDO_Health", typeof(int), manques);
             object vieMax = Statique(TypeCoeur, "ZDO_MaxHealth", typeof(int), manques);
-            object de1 = Statique(TypeCoeur, "ZDO_SubBoss1", typeof(string), manques);
-            object de2 = Statique(TypeCoeur, "ZDO_SubBoss2", typeof(string), manques);
+            object cleSousBoss1 = Statique(TypeCoeur, "ZDO_SubBoss1", typeof(string), manques);
+            object cleSousBoss2 = Statique(TypeCoeur, "ZDO_SubBoss2", typeof(string), manques);
             if (manques.Count > 0)
                 return string.Join(", ", manques);
             // These casts are safe only because every value passed the type check in Statique
             // above.
             HashVie = (int)vie;
             HashVieMax = (int)vieMax;
-            HashSousBoss1 = ZDO.GetHashZDOID((string)de1);
-            HashSousBoss2 = ZDO.GetHashZDOID((string)de2);
+            HashSousBoss1 = ZDO.GetHashZDOID((string)cleSousBoss1);
+            HashSousBoss2 = ZDO.GetHashZDOID((string)cleSousBoss2);
             return null;
         }
 
@@ -353,11 +353,11 @@ namespace MelteTia
                     return;
                 foreach (GameObject ennemi in ennemis)
                 {
-                    ZNetView autres = Proprietaire(ennemi);
+                    ZNetView vueDeLEnnemi = Proprietaire(ennemi);
                     // Only enemies this game owns are tagged, and the value is written only when
                     // it differs, so save-data writes happen once per enemy.
-                    if (autres != null && autres.GetZDO().GetInt(HashVague, 0) != raid)
-                        autres.GetZDO().Set(HashVague, raid);
+                    if (vueDeLEnnemi != null && vueDeLEnnemi.GetZDO().GetInt(HashVague, 0) != raid)
+                        vueDeLEnnemi.GetZDO().Set(HashVague, raid);
                 }
             }
             catch (Exception e) { Erreur("marquer une vague", e); }
@@ -374,14 +374,14 @@ namespace MelteTia
                 if (vue == null || !vue.IsValid() || sousBoss == null)
                     return;
                 int raid = Raid(vue);
-                ZNetView autres = Proprietaire(sousBoss.gameObject);
-                if (raid == 0 || autres == null)
+                ZNetView vueDuSousBoss = Proprietaire(sousBoss.gameObject);
+                if (raid == 0 || vueDuSousBoss == null)
                     return;
                 // Scale and maximum health are saved next to the raid so RefaireLeSousBoss can
                 // rebuild the sub-boss after it is reloaded.
-                autres.GetZDO().Set(HashSousBoss, raid);
-                autres.GetZDO().Set(HashTaille, sousBoss.transform.localScale);
-                autres.GetZDO().Set(HashVieDuSousBoss, sousBoss.GetMaxHealth());
+                vueDuSousBoss.GetZDO().Set(HashSousBoss, raid);
+                vueDuSousBoss.GetZDO().Set(HashTaille, sousBoss.transform.localScale);
+                vueDuSousBoss.GetZDO().Set(HashVieDuSousBoss, sousBoss.GetMaxHealth());
             }
             catch (Exception e) { Erreur("marquer un sous-boss", e); }
         }
