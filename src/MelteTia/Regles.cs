@@ -28,7 +28,7 @@ namespace MelteTia
 			NonRendue
 		}
 
-		/// <summary>Version du plugin_json que ces regles visent.</summary>
+		/// <summary>Version de BlightedWorldHeart que ces regles visent.</summary>
 		public static bool VersionConnue(string version)
 		{
 			return version == VersionVisee;
